@@ -104,6 +104,7 @@ CreateParams cp=new CreateParams();
 // This creates a hidden 1x1 popup tool window at the click point (WS_POPUP with the TOOLWINDOW and
 // TOPMOST extended styles), which owns the menu and receives its messages.
 cp.X=x; cp.Y=y; cp.Width=1; cp.Height=1; cp.Style=unchecked((int)0x80000000); cp.ExStyle=0x88;
+cp.Caption="";
 w.CreateHandle(cp);
 IntPtr[] pidls=new IntPtr[files.Length];
 IntPtr[] kids=new IntPtr[files.Length];
@@ -187,7 +188,8 @@ w.cm2=null; w.cm3=null;
 if(cmObj!=null) Marshal.ReleaseComObject(cmObj);
 if(folder!=null) Marshal.ReleaseComObject(folder);
 foreach(IntPtr p in pidls) if(p!=IntPtr.Zero) CoTaskMemFree(p);
-w.DestroyHandle();
+// Mono's X11 backend takes every window for a control's when destroying it, and throws for this one.
+try{ w.DestroyHandle(); }catch(InvalidCastException){}
 }
 return st;
 }
