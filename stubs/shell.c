@@ -3,7 +3,6 @@
    its child part the name; a menu is a list of verbs, and TrackPopupMenuEx picks the one that
    STUB_CLICK names, as the user would. Strings from the program are UTF-16. */
 #include <iconv.h>
-#include <limits.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -25,7 +24,7 @@ static const GUID IID_IUnknown={0,0,0,{0xC0,0,0,0,0,0,0,0x46}}, IID_IShellFolder
   IID_IContextMenu={0x214E4,0,0,{0xC0,0,0,0,0,0,0,0x46}}, IID_IContextMenu2={0x214F4,0,0,{0xC0,0,0,0,0,0,0,0x46}},
   IID_IContextMenu3={0xBCFCE0A0,0xEC17,0x11D0,{0x8D,0x10,0,0xA0,0xC9,0x0F,0x27,0x19}};
 static const char *verbs[]={"open","delete","rename","properties"};
-#define NVERBS 4
+#define NVERBS (sizeof verbs/sizeof *verbs)
 static void *folderVt[13], *menuVt[8];
 
 static int is(const GUID *a, const GUID *b){ return !memcmp(a,b,sizeof *a); }
