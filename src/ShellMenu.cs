@@ -110,11 +110,10 @@ IntPtr[] pidls=new IntPtr[files.Length];
 IntPtr[] kids=new IntPtr[files.Length];
 IntPtr menu=IntPtr.Zero;
 
-object cmObj=null; IShellFolderX folder=null;
+object cmObj=null; IShellFolderX folder=null; IntPtr first=IntPtr.Zero;
 string st="cmd=0";
 try{
 Guid IID_IShellFolder=new Guid("000214E6-0000-0000-C000-000000000046");
-IntPtr first=IntPtr.Zero;
 for(int i=0;i<files.Length;i++){
 uint attrs;
 int hr=SHParseDisplayName(files[i], IntPtr.Zero, out pidls[i], 0, out attrs);
@@ -187,6 +186,7 @@ if(menu!=IntPtr.Zero) DestroyMenu(menu);
 w.cm2=null; w.cm3=null;
 if(cmObj!=null) Marshal.ReleaseComObject(cmObj);
 if(folder!=null) Marshal.ReleaseComObject(folder);
+else if(first!=IntPtr.Zero) Marshal.Release(first); // a later file failed before the folder was wrapped
 foreach(IntPtr p in pidls) if(p!=IntPtr.Zero) CoTaskMemFree(p);
 // Mono's X11 backend takes every window for a control's when destroying it, and throws for this one.
 try{ w.DestroyHandle(); }catch(InvalidCastException){}

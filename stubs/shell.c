@@ -35,12 +35,14 @@ static char *utf8(const u16 *w){
   return s;
 }
 
+/* Objects not yet freed; those left when the program ends were leaked by it. */
+static int live;
 static int addref(Obj *o){ return ++o->refs; }
 static int release(Obj *o){
   int r=--o->refs; if(r) return r;
   for(unsigned i=0;i<o->n;i++) free(o->names[i]);
   if(o->folder) release(o->folder);
-  free(o->names); free(o->dir); free(o); return 0;
+  free(o->names); free(o->dir); free(o); live--; return 0;
 }
 static int qi(Obj *o, const GUID *riid, void **ppv){
   int ok=is(riid,&IID_IUnknown) || (o->vt==folderVt ? is(riid,&IID_IShellFolder)
@@ -48,7 +50,8 @@ static int qi(Obj *o, const GUID *riid, void **ppv){
   *ppv=ok ? o : NULL; if(ok) addref(o);
   return ok ? 0 : E_NOINTERFACE;
 }
-static Obj *create(void **vt){ Obj *o=calloc(1,sizeof *o); o->vt=vt; o->refs=1; return o; }
+static Obj *create(void **vt){ Obj *o=calloc(1,sizeof *o); o->vt=vt; o->refs=1; live++; return o; }
+__attribute__((destructor)) static void leaked(){ if(live) fprintf(stderr,"live\t%d\n",live); }
 /* The object is handed on through QueryInterface, so an interface it lacks frees it again. */
 static int handOn(Obj *o, const GUID *riid, void **ppv){ int hr=qi(o,riid,ppv); release(o); return hr; }
 static int notimpl(){ return E_NOTIMPL; }

@@ -19,7 +19,7 @@ def run(lines, click=None):
                        input="".join(l + "\n" for l in lines), capture_output=True, encoding="utf-8", timeout=120)
     out = r.stdout.splitlines()
     assert out[:1] == ["ready"], r.stdout + r.stderr
-    return out[1:], [l for l in r.stderr.splitlines() if l.startswith("invoke\t")]
+    return out[1:], [l for l in r.stderr.splitlines() if l.startswith(("invoke\t", "live\t"))]
 
 def test_open_one_file():
     a = make("a.txt")
@@ -38,9 +38,9 @@ def test_rename_reported_not_run():
 
 def test_faulty_lines_each_answered():
     a, missing = make("a.txt"), os.path.join(tmp, "missing.txt")
-    out, invoked = run(["", "1\t2", "x\t2\t" + a, "1\t2\t" + missing, "1\t2\t" + a], "open")
+    out, invoked = run(["", "1\t2", "x\t2\t" + a, "1\t2\t" + missing, "1\t2\t%s\t%s" % (a, missing), "1\t2\t" + a], "open")
     assert out[:2] == ["error not a request"] * 2 and out[2].startswith("error "), out
-    assert out[3:] == ["done error SHParseDisplayName 80070002 " + missing, "done cmd=1 items=4 verb=open invoke=0"], out
+    assert out[3:] == ["done error SHParseDisplayName 80070002 " + missing] * 2 + ["done cmd=1 items=4 verb=open invoke=0"], out
     assert invoked == ["invoke\topen\t%s\t%s" % (tmp, a)]
 
 passed = failed = 0
