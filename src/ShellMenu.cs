@@ -77,7 +77,7 @@ public static void Init(){ SetProcessDPIAware(); }
 static string Verb(IContextMenuX cm, uint id){
 IntPtr b=Marshal.AllocHGlobal(1024);
 try{
-Marshal.WriteInt16(b, (short)0);
+Marshal.WriteInt16(b, 0);
 // The buffer is zeroed first so an empty string is read back if the handler reports success but
 // writes nothing. The count of 512 is in characters: 512 UTF-16 characters fill the 1024 bytes.
 return cm.GetCommandString((UIntPtr)id, 4, IntPtr.Zero, b, 512)==0 ? Marshal.PtrToStringUni(b) : "";
@@ -199,8 +199,8 @@ static void Main(){
 Init();
 UTF8Encoding u=new UTF8Encoding(false);
 StreamReader inp=new StreamReader(Console.OpenStandardInput(), u);
-StreamWriter o=new StreamWriter(Console.OpenStandardOutput(), u);
-o.AutoFlush=true; o.NewLine="\n"; StreamWriter outw=o;
+StreamWriter outw=new StreamWriter(Console.OpenStandardOutput(), u);
+outw.AutoFlush=true; outw.NewLine="\n";
 outw.WriteLine("ready");
 string ln;
 while((ln=inp.ReadLine())!=null){
