@@ -132,11 +132,11 @@ folder=(IShellFolderX)Marshal.GetObjectForIUnknown(first);
 Marshal.Release(first);
 
 Guid IID_IContextMenu=new Guid("000214E4-0000-0000-C000-000000000046");
-IntPtr ivp;
-int r0=folder.GetUIObjectOf(w.Handle,(uint)files.Length,kids,ref IID_IContextMenu,IntPtr.Zero,out ivp);
-if(r0!=0) return "error GetUIObjectOf "+r0.ToString("x");
-cmObj=Marshal.GetObjectForIUnknown(ivp);
-Marshal.Release(ivp);
+IntPtr cmPtr;
+int hrUI=folder.GetUIObjectOf(w.Handle,(uint)files.Length,kids,ref IID_IContextMenu,IntPtr.Zero,out cmPtr);
+if(hrUI!=0) return "error GetUIObjectOf "+hrUI.ToString("x");
+cmObj=Marshal.GetObjectForIUnknown(cmPtr);
+Marshal.Release(cmPtr);
 IContextMenuX cm=(IContextMenuX)cmObj;
 w.cm2=cmObj as IContextMenu2X; w.cm3=cmObj as IContextMenu3X;
 menu=CreatePopupMenu();
@@ -174,8 +174,8 @@ ci.nShow=1;
 ci.ptX=x; ci.ptY=y;
 string dir=Path.GetDirectoryName(files[0]);
 ci.lpDirectory=dir; ci.lpDirectoryW=dir;
-int rr=cm.InvokeCommand(ref ci);
-st+=" invoke="+rr.ToString("x");
+int hrInvoke=cm.InvokeCommand(ref ci);
+st+=" invoke="+hrInvoke.ToString("x");
 }
 
 }
